@@ -50,16 +50,17 @@ namespace KactusBridge
         }
 
         /// <summary>
-        /// Rebuilds the channel and repeats the last login. A login result of 1 becomes a
-        /// COMException carrying the server's error text. If ProgramLogin never ran, g_data_in is
-        /// null and the login goes out with null input.
+        /// Rebuilds the channel and repeats the last login. A login result of 1, or a lost
+        /// connection during the login, becomes a COMException carrying the error text. If
+        /// ProgramLogin never ran, g_data_in is null and the login goes out with null input.
         /// </summary>
         private void InicializaServer()
         {
             Set_Appserver(g_valueA, g_valueB);
             // ProgramLogin stores g_data_in again on every call, so each reconnect sends the same
-            // data as the first login.
-            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
+            // data as the first login. ProgramLogin answers a lost connection with 0 and an
+            // output of 0, so that output marks a failed login too.
+            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1 || g_data_out is int)
             {
                 throw new COMException(g_Txterror);
             }
@@ -67,13 +68,17 @@ namespace KactusBridge
         }
 
         /// <summary>
-        /// Replaces the channel without closing the old one. The session is tied to the new
-        /// channel, so the server sees a new session.
+        /// Aborts the old channel and replaces it. The session is tied to the new channel, so the
+        /// server sees a new session.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+            {
+                ((IClientChannel)(com)).Abort();
+            }
             com = new ServiceWrapper<ServiceReference.IAppServerService>(valueA, valueB).Channel; 
         }
 
@@ -336,8 +341,8 @@ namespace KactusBridge
 
         /// <summary>
         /// A communication error or timeout does not throw. It returns 0 with the message in
-        /// p_txtError and p_data_out set to 0. InicializaServer treats only a result of 1 as a
-        /// failed login.
+        /// p_txtError and p_data_out set to 0. InicializaServer treats a result of 1, or that
+        /// output of 0, as a failed login.
         /// </summary>
         public int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError)
         {
@@ -601,7 +606,7 @@ namespace KactusBridge
 
         /// <summary>
         /// A faulted channel must be aborted, because calling Close on it would throw. Channels
-        /// replaced earlier by Set_Appserver are not reached here.
+        /// replaced earlier were already aborted by Set_Appserver.
         /// </summary>
         public void Dispose()
         {
