@@ -13,7 +13,7 @@ namespace KactusBridge
     [Guid("55B4B2B9-6C41-4B5B-A02C-10CD38FE40E2")]
     public interface IAppServerClient
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         /// <summary>
         /// A result of 0 with only p_txtError filled means the connection or timeout failure was
         /// caught, not that the server answered.

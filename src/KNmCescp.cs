@@ -42,8 +42,8 @@ namespace KactusBridge
         /// Endpoint values from the last Set_Appserver call. InicializaServer reuses them to
         /// rebuild the channel.
         /// </summary>
-        string g_valueA;
-        string g_valueB;
+        string g_host;
+        string g_port;
 
         public KNmCescp()
         {
@@ -56,7 +56,7 @@ namespace KactusBridge
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // ProgramLogin stores g_data_in again on every call, so each reconnect sends the same
             // data as the first login. ProgramLogin answers a lost connection with 0 and an
             // output of 0, so that output marks a failed login too.
@@ -71,15 +71,15 @@ namespace KactusBridge
         /// Aborts the old channel and replaces it. The session is tied to the new channel, so the
         /// server sees a new session.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             if (com != null)
             {
                 ((IClientChannel)(com)).Abort();
             }
-            com = new ServiceWrapper<ServiceReference.IAppServerService>(valueA, valueB).Channel; 
+            com = new ServiceWrapper<ServiceReference.IAppServerService>(host, port).Channel; 
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)

@@ -3,17 +3,16 @@ using System.ServiceModel;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Makes the WCF channel to the application server at net.tcp://valueA:valueB/KNmCescpWCF, where
-    /// valueA is the host name and valueB the port. Each instance makes a new channel, and so a new
-    /// session.
+    /// Makes the WCF channel to the application server at net.tcp://host:port/KNmCescpWCF.
+    /// Each instance makes a new channel, and so a new session.
     /// </summary>
     public class ServiceWrapper<T>
     {
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string host, string port)
         {
-            var address = new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/KNmCescpWCF");
+            var address = new EndpointAddress("net.tcp://" + host + ":" + port + "/KNmCescpWCF");
             Channel = new ChannelFactory<T>(new NetTcpBinding(), address).CreateChannel();
         }
     }
