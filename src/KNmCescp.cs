@@ -77,7 +77,7 @@ namespace KactusBridge
             g_port = port;
             if (com != null)
             {
-                ((IClientChannel)(com)).Abort();
+                ((IClientChannel)com).Abort();
             }
             com = new ServiceWrapper<ServiceReference.IAppServerService>(host, port).Channel; 
         }
@@ -154,9 +154,7 @@ namespace KactusBridge
                 Params = "";
             }
             object[] paramObject;
-            // By this point a DBNull has already been replaced, so the test that matters is only
-            // the array type.
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
             {
                 paramObject = (object[])Params;
             }
@@ -353,11 +351,10 @@ namespace KactusBridge
                 g_data_in = p_data_in;
                 // A value that is not an object array fails this cast. The general catch below
                 // wraps that failure without the type name.
-                object[] arrProg = (object[])p_data_in;
-                object[] arrProg2;
-                var retorno = com.ProgramLogin(arrProg, out arrProg2, out p_txtError);
-                p_data_out = arrProg2;
-                return (retorno);
+                object[] dataOut;
+                var retorno = com.ProgramLogin((object[])p_data_in, out dataOut, out p_txtError);
+                p_data_out = dataOut;
+                return retorno;
             }
             catch (System.ServiceModel.FaultException e)
             {
@@ -398,10 +395,9 @@ namespace KactusBridge
             }
             try
             {
-                object[] arrProg;
-
-                var retorno = com.Generic(dataIn, out arrProg);
-                pDataOUT = arrProg;
+                object[] dataOut;
+                var retorno = com.Generic(dataIn, out dataOut);
+                pDataOUT = dataOut;
                 return retorno;
             }
             catch (System.ServiceModel.FaultException e)
@@ -429,8 +425,7 @@ namespace KactusBridge
         {
             try
             {
-                var retorno = com.BuscarFechaServidor();
-                return (retorno);
+                return com.BuscarFechaServidor();
             }
             catch (System.ServiceModel.FaultException e)
             {
@@ -482,10 +477,9 @@ namespace KactusBridge
         {
             try
             {
-                object[] arrProg = (object[])pArrPrograma;
-                object[] arrProg2;
-                com.BuscarPathProgramaArreglo(arrProg, pStParams, pStTipUsua, pStCodUsua, out arrProg2);
-                pDataOUT = arrProg2;
+                object[] dataOut;
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out dataOut);
+                pDataOUT = dataOut;
             }
             catch (System.ServiceModel.FaultException e)
             {
@@ -509,9 +503,7 @@ namespace KactusBridge
         {
             try
             {
-                object[] arrProg = (object[])pDataIN;
-                var retorno = com.GenerarRMT(arrProg);
-                return (retorno);
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (System.ServiceModel.FaultException e)
             {
@@ -535,8 +527,7 @@ namespace KactusBridge
         {
             try
             {
-               object[] arrProg2 = (object[])pDataIN;
-               com.AsignaEmpresa(arrProg2);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (System.ServiceModel.FaultException e)
             {
@@ -557,25 +548,16 @@ namespace KactusBridge
         }
 
         /// <summary>
-        /// Separate locals for each attempt. A communication error or timeout triggers one
-        /// reconnect and a second call. The cast of pDataIN is repeated on that path.
+        /// A communication error or timeout triggers one reconnect and a second call. The cast of
+        /// pDataIN is repeated on that path.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
-            object[] arrProg, arrProg2;
-            int retorno;
-
-            object[] arrProg3,arrProg4;
-            int retorno2;
-
-            object[] arrProg5, arrProg6;
-            int retorno3;
-
             try
             {
-                arrProg = (object[])pDataIN;
-                retorno = com.EjecutarSQL(arrProg, out arrProg2, out pStError);
-                pDataOUT = arrProg2;
+                object[] dataOut;
+                int retorno = com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
+                pDataOUT = dataOut;
                 return retorno;
             }
             catch (System.ServiceModel.FaultException e)
@@ -585,18 +567,18 @@ namespace KactusBridge
             catch (System.ServiceModel.CommunicationException)
             {
                 InicializaServer();
-                arrProg3 = (object[])pDataIN;
-                retorno2 = com.EjecutarSQL(arrProg3, out arrProg4, out pStError);
-                pDataOUT = arrProg4;
-                return retorno2;
+                object[] dataOut;
+                int retorno = com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
+                pDataOUT = dataOut;
+                return retorno;
             }
             catch (System.TimeoutException)
             {
                 InicializaServer();
-                arrProg5 = (object[])pDataIN;
-                retorno3 = com.EjecutarSQL(arrProg5, out arrProg6, out pStError);
-                pDataOUT = arrProg6;
-                return retorno3;
+                object[] dataOut;
+                int retorno = com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
+                pDataOUT = dataOut;
+                return retorno;
             }
             catch (Exception e)
             {
@@ -612,13 +594,13 @@ namespace KactusBridge
         {
             if (com != null)
             {
-                if (((IClientChannel)(com)).State == CommunicationState.Faulted)
+                if (((IClientChannel)com).State == CommunicationState.Faulted)
                 {
-                    ((IClientChannel)(com)).Abort();
+                    ((IClientChannel)com).Abort();
                 }
                 else
                 {
-                    ((IClientChannel)(com)).Close();
+                    ((IClientChannel)com).Close();
                 }
             }
         }
