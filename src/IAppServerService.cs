@@ -11,8 +11,6 @@ namespace KactusBridge
         [ServiceContract(Namespace = "http://kactus", ConfigurationName = "ServiceReference.IKNmCescpWCF", SessionMode = SessionMode.Required)]
         public interface IAppServerService
         {
-
-
             [OperationContract(Action = "http://kactus/IKNmCescpWCF/AS_ApplyUpdates", ReplyAction = "http://kactus/IKNmCescpWCF/AS_ApplyUpdatesResponse")]
             [ServiceKnownType(typeof(System.Object[]))]
             object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData);

@@ -14,10 +14,6 @@ namespace KactusBridge
     [ClassInterface(ClassInterfaceType.AutoDual)]
     [Guid("D71612DF-E600-48B9-B507-6341AE5D62F5")]
     [ProgId("KNmCescpBD.KNmCescp")]
-
-
-   
-
     public class KNmCescp : IAppServerClient, Midas.IAppServer, IDisposable
     {
         /// <summary>
@@ -79,12 +75,11 @@ namespace KactusBridge
             {
                 ((IClientChannel)com).Abort();
             }
-            com = new ServiceWrapper<ServiceReference.IAppServerService>(host, port).Channel; 
+            com = new ServiceWrapper<ServiceReference.IAppServerService>(host, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
         {
-         
         }
 
         /// <summary>
@@ -206,8 +201,7 @@ namespace KactusBridge
                 dataObject = (object[])Data;
             }
             else
-       
-                {
+            {
                 dataObject = new object[1];
                 dataObject[0] = "";
             }
@@ -389,8 +383,8 @@ namespace KactusBridge
                 dataIn = new object[1];
                 dataIn[0] = "";
             }
-            else {
-
+            else
+            {
                 dataIn = (object[])pDataIN;
             }
             try
@@ -604,5 +598,5 @@ namespace KactusBridge
                 }
             }
         }
-        }
     }
+}
